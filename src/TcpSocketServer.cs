@@ -872,6 +872,7 @@ namespace LanriVio
                     if (this.isIPv6Support)
                     {
                         var localEndPoint = new IPEndPoint(IPAddress.IPv6Any, this.Port);
+                        this.serverIpv6.DualMode = false;
                         this.serverIpv6.Bind(localEndPoint);
                         this.serverIpv6.ReceiveTimeout = 10;
                         this.serverIpv6.SendTimeout = 10;
