@@ -817,6 +817,9 @@ namespace LanriVio
                         },
                         null);
 
+                    // 全てのクライアントに同じ公開キーを送るため、受付前にRSA暗号キーを生成
+                    Utility.CreateRSAKey();
+
                     if (this.isIPv4Support)
                     {
                         var localEndPoint = new IPEndPoint(IPAddress.Any, this.Port);
