@@ -433,6 +433,7 @@ namespace LanriVio
                     if (this.client != null)
                     {
                         // 接続を切断する
+                        this.client.Shutdown(SocketShutdown.Both);
                         this.client.Disconnect(false);
 
                         this.client = null;
