@@ -479,7 +479,7 @@ namespace LanriVio
                 return;
             }
 
-            this.threadContext.Post(this.SendStatus, status);
+            this.threadContext.Post(x => this.SendStatus(guid, status), null);
         }
 
         #endregion
@@ -1020,8 +1020,9 @@ namespace LanriVio
         /// <summary>
         /// 接続しているクライアントにステータスを送信します。
         /// </summary>
+        /// <param name="guid">送信先クライアントのGuidです。default(Guid)なら全てのクライアントです。</param>
         /// <param name="state">送信するステータスの配列です。</param>
-        private void SendStatus(object state)
+        private void SendStatus(Guid guid, object state)
         {
             StatusData[] statusClass = state as StatusData[];
 
@@ -1051,22 +1052,24 @@ namespace LanriVio
                 return;
             }
 
-            this.SendServerToClient(EventType.Status, array);
+            this.SendServerToClient(guid, EventType.Status, array);
         }
 
         /// <summary>
-        /// 接続している全てのクライアントにデータを送信します。
+        /// 接続しているクライアントにデータを送信します。
         /// </summary>
+        /// <param name="guid">送信先クライアントのGuidです。default(Guid)なら全てのクライアントです。</param>
         /// <param name="eventType">送信するデータの種類です。</param>
         /// <param name="data">送信するデータです。</param>
-        private void SendServerToClient(EventType eventType, byte[] data)
+        private void SendServerToClient(Guid guid, EventType eventType, byte[] data)
         {
             // 送信用データに纏める
             byte[] sendingData = Utility.ClassToByte(new StreamData(eventType, data));
 
             lock (((System.Collections.ICollection)this.clientList).SyncRoot)
             {
-                ClientStateData[] clients = this.clientList.Select(c => c.Value).ToArray();
+                ClientStateData[] clients = this.clientList.Select(c => c.Value)
+                    .Where(c => guid == default(Guid) || c.Guid == guid).ToArray();
 
                 foreach (var client in clients)
                 {

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using LanriVio.Services;
+using Xunit;
+
+namespace LanriVio.Tests
+{
+    public sealed class TcpSocketTests : IDisposable
+    {
+        internal static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+
+        private readonly int port = FreePort();
+        private readonly TcpSocketServer server;
+        private readonly BlockingCollection<string> serverEvents = new BlockingCollection<string>();
+        private readonly BlockingCollection<ClientData> authentications = new BlockingCollection<ClientData>();
+        private readonly BlockingCollection<MessageData> messages = new BlockingCollection<MessageData>();
+
+        public TcpSocketTests()
+        {
+            this.server = new TcpSocketServer("server", this.port);
+            this.server.Starts += (s, e) => this.serverEvents.Add("Starts");
+            this.server.Ready += (s, e) => this.serverEvents.Add("Ready");
+            this.server.Unready += (s, e) => this.serverEvents.Add("Unready");
+            this.server.Ends += (s, e) => this.serverEvents.Add("Ends");
+            this.server.ClientAuthentication += (s, e) => this.authentications.Add(e.ClientData);
+            this.server.ReceivedMessage += (s, e) => Array.ForEach(e.Message, this.messages.Add);
+
+            this.server.SocketStart();
+            Assert.Equal("Starts", Next(this.serverEvents));
+            Assert.Equal("Ready", Next(this.serverEvents));
+        }
+
+        public void Dispose()
+        {
+            if (this.server.IsReady)
+            {
+                this.server.SocketStop();
+                while (Next(this.serverEvents) != "Ends")
+                {
+                }
+            }
+        }
+
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        internal static T Next<T>(BlockingCollection<T> events)
+        {
+            T item;
+            Assert.True(events.TryTake(out item, Timeout), "timed out waiting for an event");
+            return item;
+        }
+
+        private sealed class Client
+        {
+            public readonly TcpSocketClient Socket;
+            public readonly BlockingCollection<string> Events = new BlockingCollection<string>();
+            public readonly BlockingCollection<StatusData[]> Statuses = new BlockingCollection<StatusData[]>();
+
+            public Client(string name, int port)
+            {
+                this.Socket = new TcpSocketClient(name, "localhost", port);
+                this.Socket.Starts += (s, e) => this.Events.Add("Starts");
+                this.Socket.Connected += (s, e) => this.Events.Add("Connected");
+                this.Socket.Disconnected += (s, e) => this.Events.Add("Disconnected");
+                this.Socket.Ends += (s, e) => this.Events.Add("Ends");
+                this.Socket.ReceivedStatus += (s, e) => this.Statuses.Add(e.Status);
+            }
+        }
+
+        private Client Connect(string name)
+        {
+            var client = new Client(name, this.port);
+            client.Socket.Start();
+            Assert.Equal("Starts", Next(client.Events));
+            Assert.Equal("Connected", Next(client.Events));
+            return client;
+        }
+
+        [Fact]
+        public void ClientConnectsSendsTalkTasksAndIsDisconnectedWhenTheServerStops()
+        {
+            Client client = this.Connect("alice");
+            Assert.True(client.Socket.IsReady);
+
+            ClientData data = Next(this.authentications);
+            Assert.Equal("alice", data.Name);
+            Assert.NotEqual(Guid.Empty, data.Guid);
+            Assert.True(data.Connected);
+
+            client.Socket.AddTalkTask("こんにちは", TalkType.Akane, 300, "greeting");
+            client.Socket.AddTalkTask("world", TalkType.Aoi, 0);
+            MessageData[] received = new[] { Next(this.messages), Next(this.messages) }.OrderBy(m => m.No).ToArray();
+            Assert.Equal(
+                new object[] { "こんにちは", TalkType.Akane, 300, "greeting", "world", TalkType.Aoi, 0, null },
+                received.SelectMany(m => new object[] { m.Message, m.Talker, m.Delay, m.Identifier }).ToArray());
+            Assert.True(received[0].No < received[1].No);
+
+            this.server.SocketStop();
+            Assert.Equal("Unready", Next(this.serverEvents));
+            Assert.Equal("Ends", Next(this.serverEvents));
+            Assert.Equal("Disconnected", Next(client.Events));
+            Assert.Equal("Ends", Next(client.Events));
+        }
+
+        [Fact]
+        public void StoppedClientIsReportedGoneWhileTheServerRuns()
+        {
+            Client client = this.Connect("bob");
+            ClientData connected = Next(this.authentications);
+
+            client.Socket.Stop();
+            Assert.Equal("Disconnected", Next(client.Events));
+            Assert.Equal("Ends", Next(client.Events));
+
+            ClientData left = Next(this.authentications);
+            Assert.Equal(connected.Guid, left.Guid);
+            Assert.Equal("bob", left.Name);
+            Assert.False(left.Connected);
+        }
+
+        [Fact]
+        public void ClientsStartedTogetherConnectAndStatusGoesToTheClientNamed()
+        {
+            var first = new Client("first", this.port);
+            var second = new Client("second", this.port);
+            first.Socket.Start();
+            second.Socket.Start();
+            foreach (Client client in new[] { first, second })
+            {
+                Assert.Equal("Starts", Next(client.Events));
+                Assert.Equal("Connected", Next(client.Events));
+            }
+
+            ClientData[] known = { Next(this.authentications), Next(this.authentications) };
+            Guid firstGuid = known.Single(c => c.Name == "first").Guid;
+            Assert.Contains(known, c => c.Name == "second" && c.Connected);
+
+            this.server.NotifyStatus(firstGuid, new[] { new StatusData(0, TalkType.Aoi, false), new StatusData(0, TalkType.Ai, true) });
+            StatusData[] status = Next(first.Statuses);
+            Assert.Equal(
+                new object[] { TalkType.Ai, true, 1UL, TalkType.Aoi, false, 1UL },
+                status.SelectMany(s => new object[] { s.Talker, s.ReadyTalk, s.No }).ToArray());
+
+            this.server.NotifyStatus(new[] { new StatusData(0, TalkType.Yukari, true) });
+            Assert.Equal(2UL, Next(first.Statuses).Single().No);
+            StatusData broadcast = Next(second.Statuses).Single();
+            Assert.Equal(2UL, broadcast.No);
+            Assert.Equal(TalkType.Yukari, broadcast.Talker);
+        }
+    }
+}
