@@ -22,7 +22,7 @@ namespace LanriVio.Remote.Socket
 		private readonly int port = 10300;
 		private readonly int timeout = 5000;
 		private readonly string clientName;
-		private readonly AddressFamily addressFamily;
+		private readonly AddressFamily addressFamily = AddressFamily.InterNetwork;
 
 		private BackgroundWorker backgroundWorkerClient = new BackgroundWorker();
 		private TcpClient tcpDuplexClient = null;
