@@ -783,8 +783,7 @@ namespace LanriVio
                     return;
                 }
 
-                this.threadContext.Post(x
-                    => this.SendClientToServer(EventType.Certification, new byte[0]), null);
+                this.SendClientToServer(EventType.Certification, new byte[0]);
 
                 this.context.Post(x => this.OnConnectedHandler(EventArgs.Empty), null);
             }

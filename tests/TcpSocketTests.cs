@@ -129,6 +129,19 @@ namespace LanriVio.Tests
         }
 
         [Fact]
+        public void StatusAnsweringALineSentFromConnectedReachesTheClient()
+        {
+            this.server.ReceivedMessage += (s, e) => this.server.NotifyStatus(new[] { new StatusData(0, e.Message[0].Talker, true) });
+            for (int i = 0; i < 20; i++)
+            {
+                var client = new Client("eager" + i, this.port);
+                client.Socket.Connected += (s, e) => client.Socket.AddTalkTask("hello", TalkType.Zunko, 0);
+                client.Socket.Start();
+                Assert.Equal(TalkType.Zunko, Next(client.Statuses).Single().Talker);
+            }
+        }
+
+        [Fact]
         public void ClientsStartedTogetherConnectAndStatusGoesToTheClientNamed()
         {
             var first = new Client("first", this.port);
