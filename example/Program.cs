@@ -22,7 +22,7 @@ namespace LanriVio.Example
             List<string> lines = args.Length != 0 ? args.ToList() : ReadLines();
 
             var ready = new ManualResetEvent(false);
-            var authenticated = new ManualResetEvent(false);
+            var connected = new ManualResetEvent(false);
             var received = new CountdownEvent(lines.Count);
             var answered = new CountdownEvent(lines.Count);
             var clientEnds = new ManualResetEvent(false);
@@ -32,7 +32,6 @@ namespace LanriVio.Example
             var server = new TcpSocketServer("example server", Port);
             server.Ready += (s, e) => ready.Set();
             server.Ends += (s, e) => serverEnds.Set();
-            server.ClientAuthentication += (s, e) => authenticated.Set();
             server.ReceivedMessage += (s, e) =>
             {
                 foreach (MessageData message in e.Message)
@@ -49,6 +48,7 @@ namespace LanriVio.Example
             };
 
             var client = new TcpSocketClient("example client", "localhost", Port);
+            client.Connected += (s, e) => connected.Set();
             client.Ends += (s, e) => clientEnds.Set();
             client.ReceivedStatus += (s, e) =>
             {
@@ -65,7 +65,7 @@ namespace LanriVio.Example
             if (done)
             {
                 client.Start();
-                done = authenticated.WaitOne(Timeout);
+                done = connected.WaitOne(Timeout);
                 if (done)
                 {
                     foreach (string line in lines)
