@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.Serialization;
 using LanriVio.Remote;
 using Xunit;
 
@@ -66,6 +68,10 @@ namespace LanriVio.Tests
                     new object[] { "dave", (short)0, 5, 100, "<a & b>" },
                     new object[] { copy.ClientName, copy.Command, copy.TalkerNo, copy.Delay, copy.Message });
             }
+
+            // Binary data that holds another type is refused, not made.
+            Assert.Throws<SerializationException>(
+                () => Utility.ClassFromBainaryMemoryStream<Exchange>(Utility.ClassToBinaryMemoryStream(new Version(1, 2)), 0));
         }
 
         [Fact]

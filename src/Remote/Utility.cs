@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Net;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 
@@ -63,6 +65,7 @@ namespace LanriVio.Remote
 		public static T ClassFromBainaryMemoryStream<T>(MemoryStream memoryStream, int offset)
 		{
 			BinaryFormatter formatter = new BinaryFormatter();
+			formatter.Binder = new TypeBinder(typeof(T));
 			memoryStream.Position = offset;
 			T parameter = (T)formatter.Deserialize(memoryStream);
 			return parameter;
@@ -149,6 +152,29 @@ namespace LanriVio.Remote
 			}
 
 			return ipHostEntry;
+		}
+
+		/// <summary>
+		/// バイナリから作成するクラスを受け取るタイプだけに限る
+		/// </summary>
+		private sealed class TypeBinder : SerializationBinder
+		{
+			private readonly Type type;
+
+			public TypeBinder(Type type)
+			{
+				this.type = type;
+			}
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				if (typeName != this.type.FullName)
+				{
+					throw new SerializationException(typeName + " は " + this.type.FullName + " ではありません");
+				}
+
+				return this.type;
+			}
 		}
     }
 }
