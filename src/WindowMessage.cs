@@ -174,8 +174,8 @@ namespace LanriVio
                             string r = string.Format(
                                 jsonFormat,
                                 t.Delay,
-                                t.Identifier,
-                                t.Message,
+                                EscapeJson(t.Identifier),
+                                EscapeJson(t.Message),
                                 t.Talker
                                 );
 
@@ -246,6 +246,33 @@ namespace LanriVio
             thread.Start();
         }
         
+        /// <summary>
+        /// JSONの文字列に入れられるように、引用符、バックスラッシュと制御文字をエスケープします。
+        /// </summary>
+        /// <param name="text">文字列。nullは空の文字列とします。</param>
+        /// <returns>エスケープした文字列</returns>
+        private static string EscapeJson(string text)
+        {
+            var builder = new StringBuilder();
+            foreach (char c in text ?? string.Empty)
+            {
+                if (c == '"' || c == '\\')
+                {
+                    builder.Append('\\').Append(c);
+                }
+                else if (c < ' ')
+                {
+                    builder.AppendFormat("\\u{0:x4}", (int)c);
+                }
+                else
+                {
+                    builder.Append(c);
+                }
+            }
+
+            return builder.ToString();
+        }
+
         /// <summary>
         /// 送信キューにデータを追加します。
         /// </summary>

@@ -19,10 +19,12 @@ namespace LanriVio.Tests
             {
                 sender.AddTalkTask(new WindowMessage.TalkData { Message = "こんにちは", Talker = 2, Delay = 300, Identifier = "greeting" });
                 sender.AddTalkTask(new WindowMessage.TalkData { Message = "world", Talker = 0, Delay = 0, Identifier = "second" });
+                sender.AddTalkTask(new WindowMessage.TalkData { Message = "a \\ b\nc", Talker = 1, Delay = 0, Identifier = "say \"hi\"" });
                 string[] expected =
                 {
                     "3900 {\"Delay\":300,\"Identifier\":\"greeting\",\"Message\":\"こんにちは\",\"Talker\":2}",
                     "3900 {\"Delay\":0,\"Identifier\":\"second\",\"Message\":\"world\",\"Talker\":0}",
+                    "3900 {\"Delay\":0,\"Identifier\":\"say \\\"hi\\\"\",\"Message\":\"a \\\\ b\\u000ac\",\"Talker\":1}",
                 };
                 var clock = Stopwatch.StartNew();
                 while (File.ReadAllLines(output).Length < expected.Length && clock.Elapsed < TcpSocketTests.Timeout)
