@@ -1,8 +1,10 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
+using System.Xml;
 
 namespace LanriVio.Services
 {
@@ -22,9 +24,9 @@ namespace LanriVio.Services
         /// </summary>
         static Utility()
         {
-            // All key operations share these parameters, so every RSACryptoServiceProvider below
-            // opens the same named container in the machine key store rather than a per-user
-            // store.
+            // The key pair's operations share these parameters, so CreateRSAKey, DeleteRSAKey and
+            // DecryptRSA open the same named container in the machine key store rather than a
+            // per-user store.
             cspParameters = new CspParameters();
             RSACryptoServiceProvider.UseMachineKeyStore = true;
             cspParameters.Flags = CspProviderFlags.UseMachineKeyStore;
@@ -72,10 +74,10 @@ namespace LanriVio.Services
         /// <returns>暗号化データ</returns>
         public static byte[] EncryptRSA(byte[] publicKey, byte[] Data)
         {
-            using (var rsa = new RSACryptoServiceProvider(cspParameters))
+            // A provider of its own, not the shared container: importing the peer's public key
+            // there would replace the key pair that DecryptRSA needs when both run on one machine.
+            using (var rsa = new RSACryptoServiceProvider())
             {
-                // Importing the peer's public key replaces the key this provider loaded from the
-                // shared container for the duration of this call.
                 rsa.ImportCspBlob(publicKey);
                 byte[] encryptedData;
                 try
@@ -260,6 +262,15 @@ namespace LanriVio.Services
                 return serializer.ReadObject(stream) as T;
             }
             catch (SerializationException)
+            {
+                return null;
+            }
+            catch (XmlException)
+            {
+                // Under Mono, malformed content throws these instead of a SerializationException.
+                return null;
+            }
+            catch (TargetInvocationException)
             {
                 return null;
             }
