@@ -433,8 +433,15 @@ namespace LanriVio
                     if (this.client != null)
                     {
                         // 接続を切断する
-                        this.client.Shutdown(SocketShutdown.Both);
-                        this.client.Disconnect(false);
+                        try
+                        {
+                            this.client.Shutdown(SocketShutdown.Both);
+                            this.client.Disconnect(false);
+                        }
+                        catch (SocketException)
+                        {
+                            // サーバから既に切られた接続は閉じるだけにする
+                        }
 
                         this.client = null;
 
@@ -481,6 +488,11 @@ namespace LanriVio
         /// <param name="data">クライアント送信文。</param>
         private void SendClientToServer(EventType eventType, byte[] data)
         {
+            // 送信を待つ間に終了処理が接続を外した場合は送信しない
+            Socket socket = this.client;
+            if (socket == null)
+                return;
+
             byte[] streamDataByteArray =
                 Utility.ClassToByte(new StreamData(eventType, data));
 
@@ -491,7 +503,7 @@ namespace LanriVio
 
             try
             {
-                this.client.BeginSend(byteList.ToArray(), 0, byteList.Count, SocketFlags.None,
+                socket.BeginSend(byteList.ToArray(), 0, byteList.Count, SocketFlags.None,
                     x =>
                     {
                         Socket st = x.AsyncState as Socket;
@@ -502,14 +514,19 @@ namespace LanriVio
                         {
                             st.EndSend(x);
                         }
+                        catch (SocketException)
+                        {
+                            this.context.Post(new SendOrPostCallback(this.Stop), null);
+                        }
                         catch (ObjectDisposedException) { }
                     },
-                    this.client);
+                    socket);
             }
             catch (SocketException)
             {
                 this.context.Post(new SendOrPostCallback(this.Stop), null);
             }
+            catch (ObjectDisposedException) { }
         }
 
         #region サーバ側のパスコード転送
@@ -737,7 +754,17 @@ namespace LanriVio
                 ClientGuid clientGuid = Utility.ClassFromByte<ClientGuid>(data.ReceivedData.ToArray());
                 if (clientGuid == null)
                 {
-                    this.context.Post(new SendOrPostCallback(this.Stop), null);
+                    // 読み取れない場合は、途中までしか届いていないものとして続きを受信する
+                    try
+                    {
+                        data.Client.BeginReceive(data.ReceiveBuffer, 0, data.ReceiveBuffer.Length, SocketFlags.None,
+                            new AsyncCallback(this.OnReceivedClientGuid), data);
+                    }
+                    catch (SocketException)
+                    {
+                        data.Client.Close();
+                        this.context.Post(new SendOrPostCallback(this.Stop), null);
+                    }
                     return;
                 }
 
@@ -851,12 +878,19 @@ namespace LanriVio
                 {
                     // 区切り文字上限までの配列を生成
                     byte[] byteToBase64String = byteList.Skip(offset).Take(index - offset).ToArray();
-                    byte[] encrypted = Convert.FromBase64String(
-                        Encoding.ASCII.GetString(byteToBase64String, 0, byteToBase64String.Length));
-                    byte[] decrypted = Utility.DecryptShare(this.shareKey, encrypted);
-                    StreamData streamData = Utility.ClassFromByte<StreamData>(decrypted);
+                    // 復号できない受信内容は読み飛ばす
+                    StreamData streamData = null;
+                    try
+                    {
+                        byte[] encrypted = Convert.FromBase64String(
+                            Encoding.ASCII.GetString(byteToBase64String, 0, byteToBase64String.Length));
+                        byte[] decrypted = Utility.DecryptShare(this.shareKey, encrypted);
+                        if (decrypted != null)
+                            streamData = Utility.ClassFromByte<StreamData>(decrypted);
+                    }
+                    catch (FormatException) { }
 
-                    switch (streamData.EventType)
+                    switch (streamData == null ? EventType.None : streamData.EventType)
                     {
                         case EventType.Status:
                             StatusData[] statusData =

@@ -823,7 +823,18 @@ namespace LanriVio
                     if (this.isIPv4Support)
                     {
                         var localEndPoint = new IPEndPoint(IPAddress.Any, this.Port);
-                        this.serverIpv4.Bind(localEndPoint);
+                        try
+                        {
+                            this.serverIpv4.Bind(localEndPoint);
+                        }
+                        catch (SocketException)
+                        {
+                            // ポートが使用中などで待ち受けられない場合は起動を取りやめる
+                            this.IsStarting = false;
+                            this.context.Post(this.Stop, null);
+                            return;
+                        }
+
                         this.serverIpv4.ReceiveTimeout = 10;
                         this.serverIpv4.SendTimeout = 10;
                         this.serverIpv4.Listen(this.backlog);
@@ -876,7 +887,18 @@ namespace LanriVio
                     {
                         var localEndPoint = new IPEndPoint(IPAddress.IPv6Any, this.Port);
                         this.serverIpv6.DualMode = false;
-                        this.serverIpv6.Bind(localEndPoint);
+                        try
+                        {
+                            this.serverIpv6.Bind(localEndPoint);
+                        }
+                        catch (SocketException)
+                        {
+                            // ポートが使用中などで待ち受けられない場合は起動を取りやめる
+                            this.IsStarting = false;
+                            this.context.Post(this.Stop, null);
+                            return;
+                        }
+
                         this.serverIpv6.ReceiveTimeout = 10;
                         this.serverIpv6.SendTimeout = 10;
                         this.serverIpv6.Listen(this.backlog);
@@ -1085,27 +1107,38 @@ namespace LanriVio
                     sendData.Add(0x0);
 
                     // 送信
-                    client.Client.BeginSend(sendData.ToArray(), 0, sendData.Count, SocketFlags.None,
-                        x =>
-                        {
-                            var socket = x.AsyncState as Socket;
-                            if (socket == null)
+                    // 送れなかったクライアントは、受信側が切断を検出してリストから外します。
+                    try
+                    {
+                        client.Client.BeginSend(sendData.ToArray(), 0, sendData.Count, SocketFlags.None,
+                            x =>
                             {
-                                return;
-                            }
+                                var socket = x.AsyncState as Socket;
+                                if (socket == null)
+                                {
+                                    return;
+                                }
 
-                            try
-                            {
-                                socket.EndSend(x);
-                            }
-                            catch (ObjectDisposedException)
-                            {
-                                // 通信中にクライアントの接続が切れた場合に例外をとりますが、
-                                // 通信が断たれるのは問題ないので。
-                                return;
-                            }
-                        },
-                        client.Client);
+                                try
+                                {
+                                    socket.EndSend(x);
+                                }
+                                catch (SocketException)
+                                {
+                                    return;
+                                }
+                                catch (ObjectDisposedException)
+                                {
+                                    // 通信中にクライアントの接続が切れた場合に例外をとりますが、
+                                    // 通信が断たれるのは問題ないので。
+                                    return;
+                                }
+                            },
+                            client.Client);
+                    }
+                    catch (SocketException)
+                    {
+                    }
                 }
             }
         }
@@ -1277,7 +1310,17 @@ namespace LanriVio
 
                 if (clientShareKey == null)
                 {
-                    data.Client.Close();
+                    // 認証情報を読み取れない場合は、途中までしか届いていないものとして続きを受信します。
+                    try
+                    {
+                        data.Client.BeginReceive(data.ReceiveBuffer, 0, data.ReceiveBuffer.Length, SocketFlags.None,
+                            this.OnReceivedClientShareKey, data);
+                    }
+                    catch (SocketException)
+                    {
+                        data.Client.Close();
+                    }
+
                     return;
                 }
 
@@ -1498,21 +1541,38 @@ namespace LanriVio
 
                     // Base64形式で復号化し、
                     // クライアントのシェアキーを元に再度復号化する。
-                    byte[] takeBase64Convert = Convert.FromBase64String(
-                        Encoding.ASCII.GetString(takeData, 0, takeData.Length));
-                    byte[] messageData = Utility.DecryptShare(
-                        clientData.ShareKey, takeBase64Convert);
+                    // 復号できない命令は読み飛ばす。
+                    StreamData streamData = null;
+                    try
+                    {
+                        byte[] takeBase64Convert = Convert.FromBase64String(
+                            Encoding.ASCII.GetString(takeData, 0, takeData.Length));
+                        byte[] messageData = Utility.DecryptShare(
+                            clientData.ShareKey, takeBase64Convert);
 
-                    // 命令用クラスに格納
-                    var streamData = Utility.ClassFromByte<StreamData>(messageData);
+                        // 命令用クラスに格納
+                        if (messageData != null)
+                        {
+                            streamData = Utility.ClassFromByte<StreamData>(messageData);
+                        }
+                    }
+                    catch (FormatException)
+                    {
+                    }
 
                     // EventTypeにより取り込むデータやステータス送信要求で処理を分ける
-                    EventType type = streamData.EventType;
+                    EventType type = streamData == null ? EventType.None : streamData.EventType;
                     switch (type)
                     {
                         case EventType.Certification:
                             lock (((System.Collections.ICollection)this.clientList).SyncRoot)
                             {
+                                // 認証済みのクライアントからの再度の認証は無視する
+                                if (this.clientList.ContainsKey(clientData.Guid))
+                                {
+                                    break;
+                                }
+
                                 this.clientList.Add(clientData.Guid, clientData);
                             }
 

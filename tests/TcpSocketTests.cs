@@ -1,8 +1,14 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using LanriVio.Services;
 using Xunit;
 
@@ -75,6 +81,62 @@ namespace LanriVio.Tests
                 this.Socket.Ends += (s, e) => this.Events.Add("Ends");
                 this.Socket.ReceivedStatus += (s, e) => this.Statuses.Add(e.Status);
             }
+        }
+
+        /// <summary>
+        /// Relays one connection to the server: the server's bytes pass whole, the client's arrive in
+        /// two parts a moment apart, as a TCP segment that is split on its way does. When one side
+        /// stops sending, the other is not told.
+        /// </summary>
+        private sealed class Relay
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private TcpClient toClient;
+            private TcpClient toServer;
+
+            public Relay(int serverPort)
+            {
+                this.listener.Start();
+                this.Port = ((IPEndPoint)this.listener.LocalEndpoint).Port;
+                Task.Run(() =>
+                {
+                    this.toClient = this.listener.AcceptTcpClient();
+                    this.toServer = new TcpClient("localhost", serverPort);
+                    this.toServer.GetStream().CopyToAsync(this.toClient.GetStream());
+                    Stream from = this.toClient.GetStream(), to = this.toServer.GetStream();
+                    var buffer = new byte[4096];
+                    int length;
+                    while ((length = from.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        to.Write(buffer, 0, length / 2);
+                        Thread.Sleep(100);
+                        to.Write(buffer, length / 2, length - length / 2);
+                    }
+                });
+            }
+
+            public int Port { get; private set; }
+
+            /// <summary>Resets the connection to the client, and closes the one to the server.</summary>
+            public void Reset()
+            {
+                this.toClient.Client.LingerState = new LingerOption(true, 0);
+                this.toClient.Client.Close();
+                this.toServer.Close();
+                this.listener.Stop();
+            }
+        }
+
+        private static Socket SocketOf(TcpSocketClient client)
+        {
+            return (Socket)typeof(TcpSocketClient).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+        }
+
+        private Socket ServerSocketOf(Guid guid)
+        {
+            var clients = (IDictionary)typeof(TcpSocketServer).GetField("clientList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.server);
+            object state = clients[guid];
+            return (Socket)state.GetType().GetProperty("Client").GetValue(state);
         }
 
         private Client Connect(string name)
@@ -169,6 +231,84 @@ namespace LanriVio.Tests
             StatusData broadcast = Next(second.Statuses).Single();
             Assert.Equal(2UL, broadcast.No);
             Assert.Equal(TalkType.Yukari, broadcast.Talker);
+        }
+
+        [Fact]
+        public void MalformedFramesAndARepeatedCertificationAreSkipped()
+        {
+            Client client = this.Connect("erin");
+            Guid guid = Next(this.authentications).Guid;
+            byte[] malformed = Encoding.ASCII.GetBytes("not base64!\0AAAA\0");
+
+            SocketOf(client.Socket).Send(malformed);
+            typeof(TcpSocketClient).GetMethod("SendClientToServer", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(client.Socket, new object[] { EventType.Certification, new byte[0] });
+            client.Socket.AddTalkTask("still heard", TalkType.Ai, 0);
+            Assert.Equal("still heard", Next(this.messages).Message);
+
+            this.ServerSocketOf(guid).Send(malformed);
+            this.server.NotifyStatus(new[] { new StatusData(0, TalkType.Ai, true) });
+            Assert.Equal(TalkType.Ai, Next(client.Statuses).Single().Talker);
+            Assert.Empty(this.authentications);
+        }
+
+        [Fact]
+        public void SendsThatFailStopTheClientAndLeaveTheServerSendingToOthers()
+        {
+            var first = new Client("frank", new Relay(this.port).Port);
+            first.Socket.Start();
+            Assert.Equal("Starts", Next(first.Events));
+            Assert.Equal("Connected", Next(first.Events));
+            Guid firstGuid = Next(this.authentications).Guid;
+            Client second = this.Connect("grace");
+            Next(this.authentications);
+
+            this.ServerSocketOf(firstGuid).Shutdown(SocketShutdown.Send);
+            for (ulong no = 1; no <= 2; no++)
+            {
+                this.server.NotifyStatus(new[] { new StatusData(0, TalkType.Aoi, true) });
+                Assert.Equal(no, Next(second.Statuses).Single().No);
+            }
+
+            SocketOf(first.Socket).Shutdown(SocketShutdown.Send);
+            first.Socket.AddTalkTask("lost", TalkType.Aoi, 0);
+            Assert.Equal("Disconnected", Next(first.Events));
+            Assert.Equal("Ends", Next(first.Events));
+        }
+
+        [Fact]
+        public void ClientWhoseDataArrivesSplitConnectsAndIsStoppedWhenReset()
+        {
+            var relay = new Relay(this.port);
+            var client = new Client("heidi", relay.Port);
+            client.Socket.Start();
+            Assert.Equal("Starts", Next(client.Events));
+            Assert.Equal("Connected", Next(client.Events));
+            Assert.Equal("heidi", Next(this.authentications).Name);
+            client.Socket.AddTalkTask("in two parts", TalkType.Ai, 0);
+            Assert.Equal("in two parts", Next(this.messages).Message);
+
+            relay.Reset();
+            Assert.Equal("Disconnected", Next(client.Events));
+            Assert.Equal("Ends", Next(client.Events));
+        }
+
+        [Fact]
+        public void ServerOnAPortInUseEndsAndCanBeStartedAgain()
+        {
+            var events = new BlockingCollection<string>();
+            var second = new TcpSocketServer("second", this.port);
+            second.Starts += (s, e) => events.Add("Starts");
+            second.Ready += (s, e) => events.Add("Ready");
+            second.Ends += (s, e) => events.Add("Ends");
+            for (int i = 0; i < 2; i++)
+            {
+                second.SocketStart();
+                Assert.Equal("Starts", Next(events));
+                Assert.Equal("Ends", Next(events));
+            }
+
+            Assert.False(second.IsReady);
         }
     }
 }
