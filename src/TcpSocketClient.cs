@@ -149,22 +149,11 @@ namespace LanriVio
                 try
                 {
                     this.rwMessageNoLock.AcquireWriterLock(-1);
-                    ++this.messageNo;
+                    return ++this.messageNo;
                 }
                 finally
                 {
                     rwMessageNoLock.ReleaseWriterLock();
-                }
-
-                try
-                {
-                    this.rwMessageNoLock.AcquireReaderLock(-1);
-
-                    return this.messageNo;
-                }
-                finally
-                {
-                    rwMessageNoLock.ReleaseReaderLock();
                 }
             }
         }
@@ -443,6 +432,7 @@ namespace LanriVio
                             // サーバから既に切られた接続は閉じるだけにする
                         }
 
+                        this.client.Close();
                         this.client = null;
 
                         this.serverShareKey = null;
@@ -771,12 +761,14 @@ namespace LanriVio
                 byte[] serverShareKey = Utility.DecryptShare(this.shareKey, clientGuid.EncryptedShareKey);
                 if (serverShareKey == null)
                 {
+                    data.Client.Close();
                     this.context.Post(new SendOrPostCallback(this.Stop), null);
                     return;
                 }
                 byte[] uniqGuid = Utility.DecryptShare(this.shareKey, clientGuid.EncryptedGuid);
                 if (uniqGuid == null)
                 {
+                    data.Client.Close();
                     this.context.Post(new SendOrPostCallback(this.Stop), null);
                     return;
                 }
@@ -789,6 +781,7 @@ namespace LanriVio
                 }
                 catch (ArgumentException)
                 {
+                    data.Client.Close();
                     this.context.Post(new SendOrPostCallback(this.Stop), null);
                     return;
                 }

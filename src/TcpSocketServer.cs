@@ -227,6 +227,19 @@ namespace LanriVio
             {
                 this.SocketStop();
             }
+            else if (isDisposing && !this.IsStarting)
+            {
+                // 起動していないサーバーの待受ソケットを閉じる
+                if (this.serverIpv4 != null)
+                {
+                    this.serverIpv4.Close();
+                }
+
+                if (this.serverIpv6 != null)
+                {
+                    this.serverIpv6.Close();
+                }
+            }
 
             this.alreadyDisposed = true;
         }
@@ -379,25 +392,12 @@ namespace LanriVio
                 {
                     this.rwStatusNoLock.AcquireWriterLock(-1);
                     {
-                        this.statusNo++;
+                        return ++this.statusNo;
                     }
                 }
                 finally
                 {
                     this.rwStatusNoLock.ReleaseWriterLock();
-                }
-
-                try
-                {
-                    this.rwStatusNoLock.AcquireReaderLock(-1);
-
-                    {
-                        return this.statusNo;
-                    }
-                }
-                finally
-                {
-                    this.rwStatusNoLock.ReleaseReaderLock();
                 }
             }
         }

@@ -341,11 +341,11 @@ namespace LanriVio.Remote.Socket
 					}
 					catch (SocketException)
 					{
-
+						this.IsAlive = false;
 					}
 					catch (ObjectDisposedException)
 					{
-
+						this.IsAlive = false;
 					}
 				}
 			}
@@ -432,7 +432,7 @@ namespace LanriVio.Remote.Socket
 			// データが見つからなかった時
 			if (bytes == 1)
 			{
-				tcpClient.Client.BeginReceive(readBufferBytes, 0, readBufferBytes.Length, SocketFlags.None, ReceiveDataClient, asyncData);
+				tcpClient.Client.BeginReceive(asyncData.BytesData, 0, asyncData.BytesData.Length, SocketFlags.None, ReceiveDataClient, asyncData);
 				return;
 			}
 
@@ -450,7 +450,7 @@ namespace LanriVio.Remote.Socket
 				asyncData = new AsyncData( tcpClient, readBufferBytes );
 			}
 
-			tcpClient.Client.BeginReceive(readBufferBytes, 0, readBufferBytes.Length, SocketFlags.None, ReceiveDataClient, asyncData);
+			tcpClient.Client.BeginReceive(asyncData.BytesData, 0, asyncData.BytesData.Length, SocketFlags.None, ReceiveDataClient, asyncData);
 		}
 
 		private byte[] ReadDataClient(TcpClient client)
