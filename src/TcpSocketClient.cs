@@ -43,7 +43,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwReadyLock.AcquireReaderLock(-1);
+                    this.rwReadyLock.AcquireReaderLock(Timeout.Infinite);
 
                     return this.isReady;
                 }
@@ -56,7 +56,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwReadyLock.AcquireWriterLock(-1);
+                    this.rwReadyLock.AcquireWriterLock(Timeout.Infinite);
 
                     this.isReady = value;
                 }
@@ -73,7 +73,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwStartingLock.AcquireReaderLock(-1);
+                    this.rwStartingLock.AcquireReaderLock(Timeout.Infinite);
 
                     return this.isStarting;
                 }
@@ -86,7 +86,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwStartingLock.AcquireWriterLock(-1);
+                    this.rwStartingLock.AcquireWriterLock(Timeout.Infinite);
 
                     this.isStarting = value;
                 }
@@ -102,7 +102,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwEndingLock.AcquireReaderLock(-1);
+                    this.rwEndingLock.AcquireReaderLock(Timeout.Infinite);
 
                     return this.isEnding;
                 }
@@ -115,7 +115,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwEndingLock.AcquireWriterLock(-1);
+                    this.rwEndingLock.AcquireWriterLock(Timeout.Infinite);
 
                     this.isEnding = value;
                 }
@@ -148,7 +148,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwMessageNoLock.AcquireWriterLock(-1);
+                    this.rwMessageNoLock.AcquireWriterLock(Timeout.Infinite);
                     return ++this.messageNo;
                 }
                 finally

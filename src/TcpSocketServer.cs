@@ -276,7 +276,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwReadyLock.AcquireReaderLock(-1);
+                    this.rwReadyLock.AcquireReaderLock(Timeout.Infinite);
                     {
                         return this.isReady;
                     }
@@ -291,7 +291,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwReadyLock.AcquireWriterLock(-1);
+                    this.rwReadyLock.AcquireWriterLock(Timeout.Infinite);
                     {
                         this.isReady = value;
                     }
@@ -315,7 +315,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwStartingLock.AcquireReaderLock(-1);
+                    this.rwStartingLock.AcquireReaderLock(Timeout.Infinite);
                     {
                         return this.isStarting;
                     }
@@ -330,7 +330,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwStartingLock.AcquireWriterLock(-1);
+                    this.rwStartingLock.AcquireWriterLock(Timeout.Infinite);
                     {
                         this.isStarting = value;
                     }
@@ -354,7 +354,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwEndingLock.AcquireReaderLock(-1);
+                    this.rwEndingLock.AcquireReaderLock(Timeout.Infinite);
                     {
                         return this.isEnding;
                     }
@@ -369,7 +369,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwEndingLock.AcquireWriterLock(-1);
+                    this.rwEndingLock.AcquireWriterLock(Timeout.Infinite);
                     {
                         this.isEnding = value;
                     }
@@ -390,7 +390,7 @@ namespace LanriVio
             {
                 try
                 {
-                    this.rwStatusNoLock.AcquireWriterLock(-1);
+                    this.rwStatusNoLock.AcquireWriterLock(Timeout.Infinite);
                     {
                         return ++this.statusNo;
                     }
