@@ -70,9 +70,9 @@ namespace LanriVio.Services
         /// 指定したRSA公開キーで暗号化する。
         /// </summary>
         /// <param name="publicKey">公開鍵情報</param>
-        /// <param name="Data">暗号化データ</param>
+        /// <param name="data">暗号化データ</param>
         /// <returns>暗号化データ</returns>
-        public static byte[] EncryptRSA(byte[] publicKey, byte[] Data)
+        public static byte[] EncryptRSA(byte[] publicKey, byte[] data)
         {
             // A provider of its own, not the shared container: importing the peer's public key
             // there would replace the key pair that DecryptRSA needs when both run on one machine.
@@ -84,7 +84,7 @@ namespace LanriVio.Services
                 {
                     // true selects OAEP padding, so the plaintext must be shorter than the modulus
                     // minus the OAEP overhead, and DecryptRSA must also pass true.
-                    encryptedData = rsa.Encrypt(Data, true);
+                    encryptedData = rsa.Encrypt(data, true);
                 }
                 catch (CryptographicException)
                 {
@@ -158,7 +158,7 @@ namespace LanriVio.Services
             }
 
             // IVとEncryptedDataを結合
-            return rijndael.IV.Concat(encryptedData).ToArray(); ;
+            return rijndael.IV.Concat(encryptedData).ToArray();
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace LanriVio.Services
         /// </summary>
         /// <param name="shareKey">復号キー</param>
         /// <param name="encryptedData">暗号化データ</param>
-        /// <returns>複合データ</returns>
+        /// <returns>復号データ</returns>
         public static byte[] DecryptShare(byte[] shareKey, byte[] encryptedData)
         {
             var rijndael = new RijndaelManaged();
