@@ -173,7 +173,7 @@ namespace LanriVio.Remote.Socket
 			var exchange = new Exchange
 			{
 				ClientName = this.clientName,
-				Command = 0,
+				Command = (short)CommandList.Message,
 				TalkerNo = talkNo,
 				Delay = delay,
 				Message = message
@@ -200,7 +200,7 @@ namespace LanriVio.Remote.Socket
 			var exchange = new Exchange
 			{
 				ClientName = this.clientName,
-				Command = 0,
+				Command = (short)CommandList.Message,
 				TalkerNo = (int)talker,
 				Delay = delay,
 				Message = message
