@@ -264,7 +264,7 @@ namespace LanriVio
 
         /// <summary>棲む処プロセス間残響機構クライアントから棲む処プロセス間残響機構サーバにメッセージを送信する。非同期。</summary>
         /// <param name="message">表示される文字列。</param>
-        /// <param name="talker">話す者の左右何れかの位置。サンプル: <see cref="TalkType.Left"/>。</param>
+        /// <param name="talker">話者。サンプル: <see cref="TalkType.Ai"/>。</param>
         /// <param name="delay">表示時間。</param>
         public void AddTalkTask(string message, TalkType talker, int delay)
         {
@@ -273,7 +273,7 @@ namespace LanriVio
 
         /// <summary>棲む処プロセス間残響機構クライアントから棲む処プロセス間残響機構サーバにメッセージを送信する。非同期。</summary>
         /// <param name="message">表示される文字列。</param>
-        /// <param name="talker">話す者の左右何れかの位置。サンプル: <see cref="TalkType.Left"/>。</param>
+        /// <param name="talker">話者。サンプル: <see cref="TalkType.Ai"/>。</param>
         /// <param name="delay">表示時間。</param>
         /// <param name="identifier">タスクを追跡するために使用される場合の識別子。</param>
         public void AddTalkTask(string message, TalkType talker, int delay, string identifier)
@@ -826,7 +826,7 @@ namespace LanriVio
         }
         #endregion
 
-        #region ステーション受信処理
+        #region サーバ受信処理
         
         /// <summary>サーバ非同期受信処理。<see cref="StreamData"/>。</summary>
         /// <param name="iAsyncResult">非同期操作の状態。</param>

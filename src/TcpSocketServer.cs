@@ -21,7 +21,7 @@ namespace LanriVio
         #region メンバ変数
 
         /// <summary>
-        /// Firstに実行されたスレッド上のコンテキストが格納されています。(Read only)
+        /// コンストラクタを実行したスレッド上のコンテキストが格納されています。(Read only)
         /// </summary>
         private readonly SynchronizationContext context;
 
@@ -50,7 +50,6 @@ namespace LanriVio
 
         /// <summary>
         /// 2つ目以降のスレッド上のコンテキストが格納されています。
-        /// 第3参照があります。
         /// 各接続に置いて、コネクトされた場合の状態表示を送るのに使用します。(Thread safe)
         /// </summary>
         private SynchronizationContext threadContext;
@@ -1164,7 +1163,7 @@ namespace LanriVio
 
         /// <summary>
         /// クライアントから接続の要求が飛んできた際の処理を行います。
-        /// TcpSocketServer.Acceptにより処理のスレッドが割り振られています。
+        /// TcpSocketServer.Startの受付スレッドにより処理のスレッドが割り振られています。
         /// </summary>
         /// <param name="state">
         /// クライアントから接続がかってきた際に得られる情報です。</param>
@@ -1202,7 +1201,7 @@ namespace LanriVio
             }
             catch (ObjectDisposedException)
             {
-                // 何らかの要因でソケットが障害物処理されているのを想定。
+                // 何らかの要因でソケットが破棄されているのを想定。
                 // この場合は知らないものとして処理する。
                 return;
             }
@@ -1223,7 +1222,7 @@ namespace LanriVio
 
         /// <summary>
         /// クライアントに公開鍵を送信した後の処理を行います。
-        /// TcpSocketServer.OnSendPublicKeyにより処理のスレッドが割り振られています。
+        /// TcpSocketServer.OnAcceptにより処理のスレッドが割り振られています。
         /// </summary>
         /// <param name="iAsyncResult">クライアントに公開鍵を送信した際に得られる情報です。</param>
         private void OnSendPublicKey(IAsyncResult iAsyncResult)
@@ -1266,7 +1265,7 @@ namespace LanriVio
 
         /// <summary>
         /// クライアントから配られたの認証情報を受信した後の処理を行います。
-        /// TcpSocketServer.OnReceivedClientShareKeyにより処理のスレッドが割り振られています。
+        /// TcpSocketServer.OnSendPublicKeyにより処理のスレッドが割り振られています。
         /// </summary>
         /// <param name="iAsyncResult">認証情報を受信した際に得られる情報です。</param>
         private void OnReceivedClientShareKey(IAsyncResult iAsyncResult)
@@ -1407,7 +1406,7 @@ namespace LanriVio
 
         /// <summary>
         /// クライアントに認証情報を送信後の処理を行います。
-        /// TcpSocketServer.OnSendClientGuidにより処理のスレッドが割り振られています。
+        /// TcpSocketServer.OnReceivedClientShareKeyにより処理のスレッドが割り振られています。
         /// </summary>
         /// <param name="iAsyncResult">クライアントに認証情報を送信した際に得られる情報です。</param>
         private void OnSendClientGuid(IAsyncResult iAsyncResult)
@@ -1432,7 +1431,7 @@ namespace LanriVio
             {
                 // 通信中にクライアントの接続が切れた場合に例外をとります。
                 // このExceptionは本来起きないものではあるが、
-                // 一応通信が断たれているのでExceptionよけを抑止しておく
+                // 一応通信が断たれているのでExceptionを無視しておく
                 return;
             }
 
@@ -1450,7 +1449,7 @@ namespace LanriVio
 
         /// <summary>
         /// クライアントから命令を受理した際の処理を行います。
-        /// TcpSocketServer.OnReceivedClientStreamDataにより処理のスレッドが割り振られています。
+        /// TcpSocketServer.OnSendClientGuidにより処理のスレッドが割り振られています。
         /// </summary>
         /// <param name="iAsyncResult">
         /// クライアントから命令を受け取った際に得られる情報です。</param>
