@@ -739,25 +739,13 @@ namespace LanriVio
 
             data.ReceivedData.Write(data.ReceiveBuffer, 0, length);
 
-            if (data.Client.Available == 0)
-            {
-                ClientGuid clientGuid = Utility.ClassFromByte<ClientGuid>(data.ReceivedData.ToArray());
-                if (clientGuid == null)
-                {
-                    // 読み取れない場合は、途中までしか届いていないものとして続きを受信する
-                    try
-                    {
-                        data.Client.BeginReceive(data.ReceiveBuffer, 0, data.ReceiveBuffer.Length, SocketFlags.None,
-                            new AsyncCallback(this.OnReceivedClientGuid), data);
-                    }
-                    catch (SocketException)
-                    {
-                        data.Client.Close();
-                        this.context.Post(new SendOrPostCallback(this.Stop), null);
-                    }
-                    return;
-                }
+            // 続きがある場合や読み取れない場合は、途中までしか届いていないものとして続きを受信する
+            ClientGuid clientGuid = data.Client.Available == 0
+                ? Utility.ClassFromByte<ClientGuid>(data.ReceivedData.ToArray())
+                : null;
 
+            if (clientGuid != null)
+            {
                 byte[] serverShareKey = Utility.DecryptShare(this.shareKey, clientGuid.EncryptedShareKey);
                 if (serverShareKey == null)
                 {

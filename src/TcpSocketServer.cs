@@ -1302,27 +1302,14 @@ namespace LanriVio
 
             data.ReceivedData.Write(data.ReceiveBuffer, 0, receivedDataLength);
 
-            if (data.Client.Available == 0)
+            // クラスオブジェクトに変換
+            // 続きがある場合や認証情報を読み取れない場合は、途中までしか届いていないものとして続きを受信します。
+            var clientShareKey = data.Client.Available == 0
+                ? Utility.ClassFromByte<ClientShareKey>(data.ReceivedData.ToArray())
+                : null;
+
+            if (clientShareKey != null)
             {
-                // クラスオブジェクトに変換
-                var clientShareKey = Utility.ClassFromByte<ClientShareKey>(data.ReceivedData.ToArray());
-
-                if (clientShareKey == null)
-                {
-                    // 認証情報を読み取れない場合は、途中までしか届いていないものとして続きを受信します。
-                    try
-                    {
-                        data.Client.BeginReceive(data.ReceiveBuffer, 0, data.ReceiveBuffer.Length, SocketFlags.None,
-                            this.OnReceivedClientShareKey, data);
-                    }
-                    catch (SocketException)
-                    {
-                        data.Client.Close();
-                    }
-
-                    return;
-                }
-
                 // クライアントから送られた共有キーを復号
                 byte[] clientShareKeyValue = Utility.DecryptRSA(clientShareKey.EncryptedShareKey);
 
