@@ -229,18 +229,26 @@ namespace LanriVio
             else if (isDisposing && !this.IsStarting)
             {
                 // 起動していないサーバーの待受ソケットを閉じる
-                if (this.serverIpv4 != null)
-                {
-                    this.serverIpv4.Close();
-                }
-
-                if (this.serverIpv6 != null)
-                {
-                    this.serverIpv6.Close();
-                }
+                this.CloseServerSockets();
             }
 
             this.alreadyDisposed = true;
+        }
+
+        /// <summary>
+        /// IPv4とIPv6の待受ソケットを閉じます。
+        /// </summary>
+        private void CloseServerSockets()
+        {
+            if (this.serverIpv4 != null)
+            {
+                this.serverIpv4.Close();
+            }
+
+            if (this.serverIpv6 != null)
+            {
+                this.serverIpv6.Close();
+            }
         }
 
         /// <summary>
@@ -999,15 +1007,7 @@ namespace LanriVio
                                 });
                         }
 
-                        if (this.serverIpv4 != null)
-                        {
-                            this.serverIpv4.Close();
-                        }
-
-                        if (this.serverIpv6 != null)
-                        {
-                            this.serverIpv6.Close();
-                        }
+                        this.CloseServerSockets();
 
                         Utility.DeleteRSAKey();
 
