@@ -141,7 +141,12 @@ namespace LanriVio.Tests
 
         private Client Connect(string name)
         {
-            var client = new Client(name, this.port);
+            return this.Connect(name, this.port);
+        }
+
+        private Client Connect(string name, int port)
+        {
+            var client = new Client(name, port);
             client.Socket.Start();
             Assert.Equal("Starts", Next(client.Events));
             Assert.Equal("Connected", Next(client.Events));
@@ -255,10 +260,7 @@ namespace LanriVio.Tests
         [Fact]
         public void SendsThatFailStopTheClientAndLeaveTheServerSendingToOthers()
         {
-            var first = new Client("frank", new Relay(this.port).Port);
-            first.Socket.Start();
-            Assert.Equal("Starts", Next(first.Events));
-            Assert.Equal("Connected", Next(first.Events));
+            Client first = this.Connect("frank", new Relay(this.port).Port);
             Guid firstGuid = Next(this.authentications).Guid;
             Client second = this.Connect("grace");
             Next(this.authentications);
@@ -280,10 +282,7 @@ namespace LanriVio.Tests
         public void ClientWhoseDataArrivesSplitConnectsAndIsStoppedWhenReset()
         {
             var relay = new Relay(this.port);
-            var client = new Client("heidi", relay.Port);
-            client.Socket.Start();
-            Assert.Equal("Starts", Next(client.Events));
-            Assert.Equal("Connected", Next(client.Events));
+            Client client = this.Connect("heidi", relay.Port);
             Assert.Equal("heidi", Next(this.authentications).Name);
             client.Socket.AddTalkTask("in two parts", TalkType.Ai, 0);
             Assert.Equal("in two parts", Next(this.messages).Message);
